@@ -1,0 +1,64 @@
+using CommonTools.Algorithms.Tracking;
+using Gardalor.Analysis.TrackerNS;
+using Gardalor.OrionCOMPacket;
+using Gardalor.RealTimeFrameProviding;
+
+namespace Gardalor.MacroscopOrionBridge
+{
+    /// <summary>
+    /// Maps core alarm events to Orion camera event codes; every mapping yields a start code for an
+    /// alarm and an end code for any other category.
+    /// </summary>
+    internal class OrionCameraEventCreator
+    {
+        #region PUBLIC METHODS
+
+        public static OrionCameraEvent CreateOrionTrackingEvent(CoreEvent coreEvent)
+        {
+            // The raw event must be a TrackAlertSaveableEvent; any other type throws
+            // InvalidCastException here.
+            var trackAlertEvent = (TrackAlertSaveableEvent)coreEvent.RawEvent;
+            var isAlarm = IsEventAlarm(coreEvent);
+            OrionCameraEvent orionCarMotionEvent;
+            // Only the three listed alert types are mapped; any other type throws rather than
+            // sending a wrong code.
+            switch (trackAlertEvent.AlertType)
+            { 
+                case AlertZoneType.OpenRoadPath:
+                    orionCarMotionEvent = isAlarm ? OrionCameraEvent.oneOpenPathStart : OrionCameraEvent.oneOpenPathEnd;
+                    break;
+                case AlertZoneType.ReverseRoadPath:
+                    orionCarMotionEvent = isAlarm ? OrionCameraEvent.oneReversePathStart : OrionCameraEvent.oneReversePathEnd;
+                    break;
+                case AlertZoneType.AnomalousBehaviour:
+                    orionCarMotionEvent = isAlarm ? OrionCameraEvent.oneAnomalousBehaviourStart : OrionCameraEvent.oneAnomalousBehaviourEnd;
+                    break;
+                default:
+                    throw new System.ComponentModel.InvalidEnumArgumentException("Unsupported alert type of track alert event: " + trackAlertEvent.AlertType);
+            }
+            return orionCarMotionEvent;
+        }
+
+        public static OrionCameraEvent CreateOrionAbandonedObjectEvent(CoreEvent coreEvent)
+        {
+            var isAlarm = IsEventAlarm(coreEvent);
+
+            OrionCameraEvent orionAbandonedObjectsEvent = isAlarm 
+                ? OrionCameraEvent.oneAbandonedObjectStart 
+                : OrionCameraEvent.oneAbandonedObjectEnd;
+            return orionAbandonedObjectsEvent;
+        }
+        #endregion
+
+        #region PRIVATE METHODS
+        /// <summary>
+        /// Only the Alarm category counts as a start; every other category is treated as the end of
+        /// the event.
+        /// </summary>
+        private static bool IsEventAlarm(CoreEvent coreEvent)
+        {
+            return coreEvent.EventCategory == EventCategories.Alarm;
+        }
+        #endregion
+    }
+}
