@@ -59,6 +59,15 @@ namespace Gardalor.OrionCOMPacket
         MovingInZoneDetected            = 1236,
         LongStayInZoneDetected          = 1237,
         MovingInZoneDetectorAlarm       = 1238,
-        LongStayInZoneDetectorAlarm     = 1239
+        LongStayInZoneDetectorAlarm     = 1239,
+
+        oneOpenPathStart                = 1240,
+        oneOpenPathEnd                  = 1241,
+        oneReversePathStart             = 1242,
+        oneReversePathEnd               = 1243,
+        oneAnomalousBehaviourStart      = 1244,
+        oneAnomalousBehaviourEnd        = 1245,
+        oneAbandonedObjectStart         = 1246,
+        oneAbandonedObjectEnd           = 1247
     }
 }
