@@ -4,7 +4,6 @@ using System.Linq;
 using ClientCmnConfig;
 using Gardalor.GUI;
 using Gardalor.GUI.TimeZones;
-using Localization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Globalization;

@@ -158,6 +158,9 @@ namespace Gardalor.MacroscopOrionBridge
                             _archiveIntervalsProvider);
 
                         _activeMonitors.Add(channelId, videoViewForm);
+                        Point position = GetNextMontiorPosition(videoViewForm.Width, videoViewForm.Height);
+                        videoViewForm.Left = position.X;
+                        videoViewForm.Top = position.Y;
 
                         lock (_channelsList)
                         {
@@ -570,7 +573,7 @@ namespace Gardalor.MacroscopOrionBridge
                                     }
                                     if (eventPacket.EventType == Gardalor.OrionCOMPacket.OrionCameraEvent.OnShowMonitor)
                                     {
-                                        if (Settings.Instance.MonitorsShowType == MonitorsShowType.AlarmMonitor)
+                                        if (Settings.Instance.MonitorsShowType == MonitorsShowType.InClient)
                                         {
                                             MacroscopBridge.Instance.ShowInAlarmMonitorRequest(macroscopChanelId);
                                         }
@@ -610,12 +613,9 @@ namespace Gardalor.MacroscopOrionBridge
                                             {
                                                 // A PTZ command occupies two packets: the first
                                                 // carries the preset number in its CameraID field
-                                                // and the second carries the camera. Both are read
-                                                // from index 0 and 1 of the datagram, not relative
-                                                // to i, so only a PTZ command placed at the start of
-                                                // a datagram is read correctly.
-                                                id = datagram.Packets[1].CameraID;
-                                                presetId = datagram.Packets[0].CameraID;
+                                                // and the second carries the camera.
+                                                id = datagram.Packets[i + 1].CameraID;
+                                                presetId = datagram.Packets[i].CameraID;
                                                 i += 2;
                                             }
                                             else
@@ -874,7 +874,7 @@ namespace Gardalor.MacroscopOrionBridge
         {
             Dictionary<Guid, VideoViewForm> dict = Instance.ActiveMonitors;
             Point point = new Point();
-            if (Settings.Instance.MonitorsLocationSetting == MonitorsLocationType.Center)
+            if (Settings.Instance.MonitorsLocationSetting == MonitorsLocationSettings.Cascade)
             {
                 lock (dict)
                 {

@@ -23,7 +23,7 @@ namespace Gardalor.MacroscopOrionBridge
         /// Both viewers are built and initialized here; a channel is only shown after SetRtChannel,
         /// and until then closing the window skips the cleanup.
         /// </summary>
-        public VideoViewForm(ArchiveFramesReceiverFabric archiveFramesReceiverFabric,
+        public VideoViewForm(IArchiveFramesReceiverFabric archiveFramesReceiverFabric,
                 IChannelsConfigReader channelsConfigReader,    
                 IMultiServerConfigReader multiServerConfigReader, 
                 IArchiveIntervalsProvider archiveIntervalsProvider)
