@@ -48,6 +48,13 @@ namespace Gardalor.MacroscopOrionBridge
                 : OrionCameraEvent.oneAbandonedObjectEnd;
             return orionAbandonedObjectsEvent;
         }
+
+        public static OrionCameraEvent CreateOrionMotionDetectorEvent(CoreEvent coreEvent)
+        {
+            return IsEventAlarm(coreEvent)
+                ? OrionCameraEvent.OnMDetectorAlarmBegin
+                : OrionCameraEvent.OnMDetectorAlarmEnd;
+        }
         #endregion
 
         #region PRIVATE METHODS

@@ -55,9 +55,7 @@ namespace Gardalor.MacroscopOrionBridge
                             {
                                 if (camState.Settings.IsMDEnabled)
                                     datagram.AddPacket(new OrionEventPacket(cameraId,
-                                        coreEvent.EventCategory == EventCategories.Alarm
-                                            ? OrionCameraEvent.OnMDetectorAlarmBegin
-                                            : OrionCameraEvent.OnMDetectorAlarmEnd, eventTime));
+                                        OrionCameraEventCreator.CreateOrionMotionDetectorEvent(coreEvent), eventTime));
                             }
                             else if (coreEvent.RawEvent is TrackAlertSaveableEvent)
                             {
