@@ -82,8 +82,11 @@ namespace Gardalor.MacroscopOrionBridge
             if (Settings.Instance.RecordTimeIntervalMs < 1)
                 Settings.Instance.RecordTimeIntervalMs = 1000 * 3600 * 24;
             
-            // Shown in whole hours with integer division, e.g. 5,400,000 ms shows as 1.
+            // Shown in whole hours with integer division, e.g. 5,400,000 ms shows as 1; the change
+            // handler is off meanwhile, so showing it does not store the truncated hours.
+            tbRecordTime.TextChanged -= tbRecordTime_TextChanged;
             tbRecordTime.Text = (Settings.Instance.RecordTimeIntervalMs / 3600000).ToString(CultureInfo.InvariantCulture);
+            tbRecordTime.TextChanged += tbRecordTime_TextChanged;
         }
 
         public void Dispose()
@@ -238,10 +241,10 @@ namespace Gardalor.MacroscopOrionBridge
         private void tbRecordTime_TextChanged(object sender, TextChangedEventArgs e)
         {
             int intValue;
-            if (int.TryParse(tbRecordTime.Text, out intValue))
+            // Hours are stored as ms, e.g. 2 becomes 7,200,000; a value above 596 would overflow
+            // int and is ignored like text that does not parse.
+            if (int.TryParse(tbRecordTime.Text, out intValue) && intValue <= int.MaxValue / 3600000)
             {
-                // Hours are stored as ms, e.g. 2 becomes 7,200,000; any value above 596 overflows
-                // int.
                 Settings.Instance.RecordTimeIntervalMs = intValue * 3600000; 
             }
         }

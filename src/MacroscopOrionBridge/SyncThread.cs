@@ -35,8 +35,7 @@ namespace Gardalor.MacroscopOrionBridge
 
         private volatile bool _orionIsReadyToGetDatagrams;
 
-        private readonly IClientRealTimeSystemEventsChannel _clientRealTimeSystemEventsChannel =
-            new ClientRealTimeSystemEventsChannel(_connectionServersUrlsStorage);
+        private readonly IClientRealTimeSystemEventsChannel _clientRealTimeSystemEventsChannel;
 
         private int _monitorPositionOffset;
 
@@ -60,6 +59,7 @@ namespace Gardalor.MacroscopOrionBridge
             _channelsConfigReader = channelsConfigReader;
             _multiServerConfigReader = multiServerConfigReader;
             _connectionServersUrlsStorage = connectionServersUrlsStorage;
+            _clientRealTimeSystemEventsChannel = new ClientRealTimeSystemEventsChannel(_connectionServersUrlsStorage);
             _monitorPositionOffset = 0;
             ClientCoreRegistry.Register(this);
             IExecutionContextFactory external = ExecutionContextServices.GetInstance()
@@ -252,10 +252,9 @@ namespace Gardalor.MacroscopOrionBridge
         private void OnMacroscopConfigChanged()
         {
             Gardalor.Config.CommonConfig cnf = _commonConfigController.GetCommonConfig();
-            // A restart happens only when both the configuration id and the revision id differ
-            // from the ones stored when the configuration was received.
-            if (cnf.Id == _cmnConf.Id) return;
-            if (cnf.RevId == _cmnConf.RevId) return;
+            // A restart happens when the configuration id or the revision id differs from the ones
+            // stored when the configuration was received.
+            if (cnf.Id == _cmnConf.Id && cnf.RevId == _cmnConf.RevId) return;
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
                 Kostyl.SetSyncThreadStatus(SyncThreadStatus.ConfigurationChanged);
