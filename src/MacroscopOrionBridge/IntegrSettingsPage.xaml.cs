@@ -30,9 +30,9 @@ namespace Gardalor.MacroscopOrionBridge
             if (RtViewer == null)
             {
                 RtViewer = new RtViewer {Margin = new Thickness(5, 5, 5, 5), Height = double.NaN, Width = double.NaN};
-                var p = new DummyTimeZoneSettingsProvider();
+                var timeZoneSettingsProvider = new DummyTimeZoneSettingsProvider();
 
-                RtViewer.Initialize(new RtViewerInitParams(p));
+                RtViewer.Initialize(new RtViewerInitParams(timeZoneSettingsProvider));
                 preViewBox.Content = RtViewer;
 
                 RtViewer.UpdateLayout();
@@ -121,13 +121,13 @@ namespace Gardalor.MacroscopOrionBridge
                     // проверка что такого номера Ориона еще нет в списке
                     if (newOrionId != -1)
                     {
-                        var indexFindedBefore = Settings.Instance.OrionIds.IndexOf(newOrionId);
+                        var indexFoundBefore = Settings.Instance.OrionIds.IndexOf(newOrionId);
                         // A match on the selected channel itself is allowed, so re-entering its
                         // own number is not an error.
-                        if (indexFindedBefore != -1 && Settings.Instance.MacroscopIds[indexFindedBefore] != selected)
+                        if (indexFoundBefore != -1 && Settings.Instance.MacroscopIds[indexFoundBefore] != selected)
                         {
                             ErrorAlreadyExistLabel.Content = string.Format("Ошибка, такой номер уже связан с другим каналом (\"{0}\")",
-                                SyncThread.Instance.ChannelsList[Settings.Instance.MacroscopIds[indexFindedBefore]].Name);
+                                SyncThread.Instance.ChannelsList[Settings.Instance.MacroscopIds[indexFoundBefore]].Name);
                             return;
                         }
                     }

@@ -19,24 +19,24 @@ namespace Gardalor.MacroscopOrionBridge
             // InvalidCastException here.
             var trackAlertEvent = (TrackAlertSaveableEvent)coreEvent.RawEvent;
             var isAlarm = IsEventAlarm(coreEvent);
-            OrionCameraEvent orionCarMotionEvent;
+            OrionCameraEvent orionTrackingEvent;
             // Only the three listed alert types are mapped; any other type throws rather than
             // sending a wrong code.
             switch (trackAlertEvent.AlertType)
             { 
                 case AlertZoneType.OpenRoadPath:
-                    orionCarMotionEvent = isAlarm ? OrionCameraEvent.oneOpenPathStart : OrionCameraEvent.oneOpenPathEnd;
+                    orionTrackingEvent = isAlarm ? OrionCameraEvent.oneOpenPathStart : OrionCameraEvent.oneOpenPathEnd;
                     break;
                 case AlertZoneType.ReverseRoadPath:
-                    orionCarMotionEvent = isAlarm ? OrionCameraEvent.oneReversePathStart : OrionCameraEvent.oneReversePathEnd;
+                    orionTrackingEvent = isAlarm ? OrionCameraEvent.oneReversePathStart : OrionCameraEvent.oneReversePathEnd;
                     break;
                 case AlertZoneType.AnomalousBehaviour:
-                    orionCarMotionEvent = isAlarm ? OrionCameraEvent.oneAnomalousBehaviourStart : OrionCameraEvent.oneAnomalousBehaviourEnd;
+                    orionTrackingEvent = isAlarm ? OrionCameraEvent.oneAnomalousBehaviourStart : OrionCameraEvent.oneAnomalousBehaviourEnd;
                     break;
                 default:
                     throw new System.ComponentModel.InvalidEnumArgumentException("Unsupported alert type of track alert event: " + trackAlertEvent.AlertType);
             }
-            return orionCarMotionEvent;
+            return orionTrackingEvent;
         }
 
         public static OrionCameraEvent CreateOrionAbandonedObjectEvent(CoreEvent coreEvent)

@@ -70,9 +70,9 @@ namespace Gardalor.MacroscopOrionBridge
                 _context.GetSynchronizationContext(), OnRealTimeChannelEvent, false);
             // The fixed subscriber id lets the earlier subscription be removed first, so creating
             // this object again does not add a second handler.
-            Guid SystemEventsChannelSubscriberId = new Guid("{606DD64D-1F2E-4845-835E-E60F9F5BF796}");
-            RealTimeSystemEventsChannel.UnsubscribeEvents(SystemEventsChannelSubscriberId);
-            RealTimeSystemEventsChannel.SubscribeEvents(SystemEventsChannelSubscriberId,
+            Guid systemEventsChannelSubscriberId = new Guid("{606DD64D-1F2E-4845-835E-E60F9F5BF796}");
+            RealTimeSystemEventsChannel.UnsubscribeEvents(systemEventsChannelSubscriberId);
+            RealTimeSystemEventsChannel.SubscribeEvents(systemEventsChannelSubscriberId,
                 new RealTimeFrameProviding.SystemEventsSubscriber(
                     SelectedItems<Guid>.CreateSelective(
                         typeof(RealTimeFrameProviding.CmnConfigChangedEvent).GUID),
@@ -158,7 +158,7 @@ namespace Gardalor.MacroscopOrionBridge
                             _archiveIntervalsProvider);
 
                         _activeMonitors.Add(channelId, videoViewForm);
-                        Point position = GetNextMontiorPosition(videoViewForm.Width, videoViewForm.Height);
+                        Point position = GetNextMonitorPosition(videoViewForm.Width, videoViewForm.Height);
                         videoViewForm.Left = position.X;
                         videoViewForm.Top = position.Y;
 
@@ -458,10 +458,10 @@ namespace Gardalor.MacroscopOrionBridge
                 if (errorChannels.Count != 0)
                 {
                     Log.Info("Обнаружен список каналов для удаления. Выполняем удаление...");
-                    foreach (Guid gui in errorChannels)
+                    foreach (Guid errorChannelId in errorChannels)
                     {
-                        int idx = Settings.Instance.MacroscopIds.IndexOf(gui);
-                        Settings.Instance.MacroscopIds.Remove(gui);
+                        int idx = Settings.Instance.MacroscopIds.IndexOf(errorChannelId);
+                        Settings.Instance.MacroscopIds.Remove(errorChannelId);
                         if (idx != -1)
                             Settings.Instance.OrionIds.RemoveAt(idx);
                     }
@@ -493,10 +493,10 @@ namespace Gardalor.MacroscopOrionBridge
                 SettingsForm.Instance.OnConfigurationReceived();
                 Log.Info("Configuration Check ...");
 
-                bool lok = false;
+                bool isAnyChannelLinked = false;
                 // Blocks until at least one Macroscop channel is linked to an Orion camera, since
                 // with every Orion id at -1 there is nothing to synchronise.
-                while (threadArgs.IsNotCanceled && !lok)
+                while (threadArgs.IsNotCanceled && !isAnyChannelLinked)
                 {
                     lock (Settings.Instance.MacroscopIds)
                     {
@@ -504,7 +504,7 @@ namespace Gardalor.MacroscopOrionBridge
                         {
                             if (Settings.Instance.OrionIds[i] != -1)
                             {
-                                lok = true;
+                                isAnyChannelLinked = true;
                                 break;
                             }
                         }
@@ -558,7 +558,7 @@ namespace Gardalor.MacroscopOrionBridge
                                 for (int i = 0; i < datagram.Packets.Length; i += 2)
                                 {
                                     Gardalor.OrionCOMPacket.OrionEventPacket eventPacket = datagram.Packets[i];
-                                    Guid macroscopChanelId;
+                                    Guid macroscopChannelId;
                                     lock (Settings.Instance.MacroscopIds)
                                     {
                                         int idx = Settings.Instance.OrionIds.IndexOf(eventPacket.CameraID);
@@ -568,23 +568,23 @@ namespace Gardalor.MacroscopOrionBridge
                                                 string.Format("Rettered incorrect monitor number {0}", eventPacket.CameraID));
                                             continue;
                                         }
-                                        macroscopChanelId = Settings.Instance.MacroscopIds[idx];
+                                        macroscopChannelId = Settings.Instance.MacroscopIds[idx];
                                     }
                                     if (eventPacket.EventType == Gardalor.OrionCOMPacket.OrionCameraEvent.OnShowMonitor)
                                     {
                                         if (Settings.Instance.MonitorsShowType == MonitorsShowType.InClient)
                                         {
-                                            MacroscopBridge.Instance.ShowInAlarmMonitorRequest(macroscopChanelId);
+                                            MacroscopBridge.Instance.ShowInAlarmMonitorRequest(macroscopChannelId);
                                         }
                                         else
                                         {
-                                            CreateAndShowMonitor(macroscopChanelId, true);
+                                            CreateAndShowMonitor(macroscopChannelId, true);
                                         }
                                     }
                                     else if (eventPacket.EventType == Gardalor.OrionCOMPacket.OrionCameraEvent.OnHideMonitor)
                                     {
                                         if(Settings.Instance.MonitorsShowType == MonitorsShowType.InOwnWindow)
-                                            HideMonitor(macroscopChanelId);
+                                            HideMonitor(macroscopChannelId);
                                     }
                                 }
                                     // The confirmation is sent once for the whole datagram, even
@@ -741,18 +741,18 @@ namespace Gardalor.MacroscopOrionBridge
                                                 else
                                                 {
                                                     OrionCameraState camState = _orionCamerasStates[idx];
-                                                    Guid macroscopChanelId = Settings.Instance.MacroscopIds[idx];
-                                                    if (!_channelsList.ContainsKey(macroscopChanelId))
+                                                    Guid macroscopChannelId = Settings.Instance.MacroscopIds[idx];
+                                                    if (!_channelsList.ContainsKey(macroscopChannelId))
                                                     {
                                                         Log.Info(
                                                             string.Format("CameraStateQuery.This channel {0} is absent.",
-                                                                macroscopChanelId));
+                                                                macroscopChannelId));
                                                     }
                                                     else
                                                     {
                                                         Log.Info(
                                                             string.Format("CameraStateQuery. Camera condition {0} - {1}",
-                                                                _channelsList[macroscopChanelId].Name,
+                                                                _channelsList[macroscopChannelId].Name,
                                                                 camState.IsConnected ? "Connected" : "Disabled"));
                                                     }
                                                     datagramToOrion.AddPacket(
@@ -869,7 +869,7 @@ namespace Gardalor.MacroscopOrionBridge
             }
         }
 
-        public Point GetNextMontiorPosition(double width,double height)
+        public Point GetNextMonitorPosition(double width,double height)
         {
             Dictionary<Guid, VideoViewForm> dict = Instance.ActiveMonitors;
             Point point = new Point();
@@ -906,22 +906,22 @@ namespace Gardalor.MacroscopOrionBridge
                     else
                     {
                         VideoViewForm videoViewFormLast = dict.Values.ElementAt(dict.Count - 2);
-                        double sdviwCX = videoViewFormLast.Left + videoViewFormLast.ActualWidth;
+                        double lastWindowRight = videoViewFormLast.Left + videoViewFormLast.ActualWidth;
                         // A new window goes to the right of the previous one while at least half
                         // of it fits on the screen, then starts a new row below, and when no row
                         // fits it cascades from the top-left corner in 39-pixel steps.
-                        if (sdviwCX + width/2 < SystemParameters.PrimaryScreenWidth)
+                        if (lastWindowRight + width/2 < SystemParameters.PrimaryScreenWidth)
                         {
-                            point.X = sdviwCX;
+                            point.X = lastWindowRight;
                             point.Y = videoViewFormLast.Top;
                         }
                         else
                         {
-                            double svdiwCY = videoViewFormLast.Top + videoViewFormLast.ActualHeight;
-                            if (svdiwCY + height/2 < SystemParameters.PrimaryScreenHeight)
+                            double lastWindowBottom = videoViewFormLast.Top + videoViewFormLast.ActualHeight;
+                            if (lastWindowBottom + height/2 < SystemParameters.PrimaryScreenHeight)
                             {
                                 point.X = _monitorPositionOffset;
-                                point.Y = svdiwCY;
+                                point.Y = lastWindowBottom;
                             }
                             else
                             {
@@ -1004,21 +1004,21 @@ namespace Gardalor.MacroscopOrionBridge
                         Gardalor.OrionCOMPacket.OrionDatagram datagram = new Gardalor.OrionCOMPacket.OrionDatagram
                                     (Gardalor.OrionCOMPacket.OrionOpcode.ClientEvent);
                         // Disconnect notices are sent in datagrams of at most four packets each.
-                        int pn = 0;
+                        int packetCount = 0;
                         foreach (int id in Settings.Instance.OrionIds)
                         {
                             if (id == -1) continue;
-                            if (pn > 3)
+                            if (packetCount > 3)
                             {
                                 Gardalor.OrionCOMBridge.OrionBridge.Instance.Send(datagram);
                                 datagram = new Gardalor.OrionCOMPacket.OrionDatagram
                                     (Gardalor.OrionCOMPacket.OrionOpcode.ClientEvent);
-                                pn = 0;
+                                packetCount = 0;
                             }
                             datagram.AddPacket(new Gardalor.OrionCOMPacket.OrionEventPacket(id,
                                 Gardalor.OrionCOMPacket.OrionCameraEvent.OnCameraDisconnected,
                             DateTime.UtcNow.ToLocalTime()));
-                            pn++;
+                            packetCount++;
                         }
                         // The last, partly filled datagram is sent only when it holds at least one
                         // packet.
@@ -1165,8 +1165,8 @@ namespace Gardalor.MacroscopOrionBridge
             if (!attribs.Any())
                 return false;
             RealTimeFrameProviding.EventSourceAttribute attrib = (RealTimeFrameProviding.EventSourceAttribute)attribs.First();
-            Guid typeGuid = new Guid("EDF48EE0-55B0-75C0-93A0-98E739AA6124");
-            bool result = attrib.SourceId.Equals(typeGuid);
+            Guid abandonedObjectSourceId = new Guid("EDF48EE0-55B0-75C0-93A0-98E739AA6124");
+            bool result = attrib.SourceId.Equals(abandonedObjectSourceId);
             return result;
         }
 

@@ -30,8 +30,8 @@ namespace Gardalor.MacroscopOrionBridge
         {
             InitializeComponent();
 
-            var vpwp = new VideoPlayWorksExporter.VideoPlayWorkspace(archiveFramesReceiverFabric, channelsConfigReader, multiServerConfigReader, null, null);
-            var archViewerSettings = new ArchiveViewerSettings(vpwp, archiveIntervalsProvider);
+            var videoPlayWorkspace = new VideoPlayWorksExporter.VideoPlayWorkspace(archiveFramesReceiverFabric, channelsConfigReader, multiServerConfigReader, null, null);
+            var archViewerSettings = new ArchiveViewerSettings(videoPlayWorkspace, archiveIntervalsProvider);
 
             // Centers the window on the primary screen from its XAML size, 640x480 on a 1920x1080
             // screen gives Left 640 and Top 300.
