@@ -41,12 +41,9 @@ namespace Gardalor.MacroscopOrionBridge
 
         public static OrionCameraEvent CreateOrionAbandonedObjectEvent(CoreEvent coreEvent)
         {
-            var isAlarm = IsEventAlarm(coreEvent);
-
-            OrionCameraEvent orionAbandonedObjectsEvent = isAlarm 
-                ? OrionCameraEvent.oneAbandonedObjectStart 
+            return IsEventAlarm(coreEvent)
+                ? OrionCameraEvent.oneAbandonedObjectStart
                 : OrionCameraEvent.oneAbandonedObjectEnd;
-            return orionAbandonedObjectsEvent;
         }
 
         public static OrionCameraEvent CreateOrionMotionDetectorEvent(CoreEvent coreEvent)

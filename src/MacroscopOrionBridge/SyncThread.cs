@@ -62,9 +62,7 @@ namespace Gardalor.MacroscopOrionBridge
             _clientRealTimeSystemEventsChannel = new ClientRealTimeSystemEventsChannel(_connectionServersUrlsStorage);
             _monitorPositionOffset = 0;
             ClientCoreRegistry.Register(this);
-            IExecutionContextFactory external = ExecutionContextServices.GetInstance()
-                .GetContextFactory();
-            _context = external.CreateContext();
+            _context = ExecutionContextServices.GetInstance().GetContextFactory().CreateContext();
             _context.Start();
             _channelsEventQueue.SetNotifyData(
                 _context.GetSynchronizationContext(), OnRealTimeChannelEvent, false);
@@ -93,9 +91,7 @@ namespace Gardalor.MacroscopOrionBridge
         /// </summary>
         private void CmnConfigChangeEventHandler(object sender, RealTimeFrameProviding.NewChannelEventEventArgs ea)
         {
-            RealTimeFrameProviding.CmnConfigChangedEvent ev =
-                ea.ChEvent.RawEvent as RealTimeFrameProviding.CmnConfigChangedEvent;
-            if (ev != null)
+            if (ea.ChEvent.RawEvent is RealTimeFrameProviding.CmnConfigChangedEvent)
             {
                 _commonConfigController.OnConfigChangedCritical();
             }
@@ -531,7 +527,7 @@ namespace Gardalor.MacroscopOrionBridge
 
                     if (e is EventFromOrion)
                     {
-                        Gardalor.OrionCOMPacket.OrionDatagram datagram = (e as EventFromOrion).Datagram;
+                        Gardalor.OrionCOMPacket.OrionDatagram datagram = e.Datagram;
                         switch (datagram.Opcode)
                         {
                             case Gardalor.OrionCOMPacket.OrionOpcode.CmdExecConfirm:
@@ -772,8 +768,7 @@ namespace Gardalor.MacroscopOrionBridge
                     }
                     else if (_orionIsReadyToGetDatagrams && e is EventToOrion)
                     {
-                        Gardalor.OrionCOMPacket.OrionDatagram datagram = (e as EventToOrion).Datagram;
-                        Gardalor.OrionCOMBridge.OrionBridge.Instance.Send(datagram);
+                        Gardalor.OrionCOMBridge.OrionBridge.Instance.Send(e.Datagram);
                     }
                 }
             }
@@ -1166,8 +1161,7 @@ namespace Gardalor.MacroscopOrionBridge
                 return false;
             RealTimeFrameProviding.EventSourceAttribute attrib = (RealTimeFrameProviding.EventSourceAttribute)attribs.First();
             Guid abandonedObjectSourceId = new Guid("EDF48EE0-55B0-75C0-93A0-98E739AA6124");
-            bool result = attrib.SourceId.Equals(abandonedObjectSourceId);
-            return result;
+            return attrib.SourceId.Equals(abandonedObjectSourceId);
         }
 
         private void SetCameraStateToConnected(Gardalor.OrionCOMPacket.OrionDatagram packetForOrion, OrionCameraState camState,
