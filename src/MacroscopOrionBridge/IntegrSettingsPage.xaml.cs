@@ -78,14 +78,14 @@ namespace Gardalor.MacroscopOrionBridge
                 BridgeIPAddress.Text = Settings.Instance.IpAddress;
             }
 
-            // Zero or negative intervals fall back to 24 h: 1000 * 3600 * 24 = 86,400,000 ms.
+            // Zero or negative intervals fall back to 24 h, 86,400,000 ms.
             if (Settings.Instance.RecordTimeIntervalMs < 1)
-                Settings.Instance.RecordTimeIntervalMs = 1000 * 3600 * 24;
+                Settings.Instance.RecordTimeIntervalMs = 24 * Common.OneHourInMs;
             
             // Shown in whole hours with integer division, e.g. 5,400,000 ms shows as 1; the change
             // handler is off meanwhile, so showing it does not store the truncated hours.
             tbRecordTime.TextChanged -= tbRecordTime_TextChanged;
-            tbRecordTime.Text = (Settings.Instance.RecordTimeIntervalMs / 3600000).ToString(CultureInfo.InvariantCulture);
+            tbRecordTime.Text = (Settings.Instance.RecordTimeIntervalMs / Common.OneHourInMs).ToString(CultureInfo.InvariantCulture);
             tbRecordTime.TextChanged += tbRecordTime_TextChanged;
         }
 
@@ -243,9 +243,9 @@ namespace Gardalor.MacroscopOrionBridge
             int intValue;
             // Hours are stored as ms, e.g. 2 becomes 7,200,000; a value above 596 would overflow
             // int and is ignored like text that does not parse.
-            if (int.TryParse(tbRecordTime.Text, out intValue) && intValue <= int.MaxValue / 3600000)
+            if (int.TryParse(tbRecordTime.Text, out intValue) && intValue <= int.MaxValue / Common.OneHourInMs)
             {
-                Settings.Instance.RecordTimeIntervalMs = intValue * 3600000; 
+                Settings.Instance.RecordTimeIntervalMs = intValue * Common.OneHourInMs;
             }
         }
     }
