@@ -135,10 +135,10 @@ namespace Gardalor.MacroscopOrionBridge
                     ErrorAlreadyExistLabel.Content = null;
 
                     // если проверка прошла - сохранить
-                    var orionCameraId = Settings.Instance.OrionIds[idIndex];
-                    var camId = Settings.Instance.MacroscopIds[idIndex];
+                    var oldCameraId = Settings.Instance.OrionIds[idIndex];
+                    var oldChannelId = Settings.Instance.MacroscopIds[idIndex];
                     Settings.Instance.OrionIds[idIndex] = newOrionId;
-                    SyncThread.Instance.OnConnectorIsChanged(selected, camId, orionCameraId, newOrionId);
+                    SyncThread.Instance.OnConnectorIsChanged(selected, oldChannelId, oldCameraId, newOrionId);
                 }
             }
         }
